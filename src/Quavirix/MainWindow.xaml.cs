@@ -16,8 +16,9 @@ namespace Quavirix
         {
             InitializeComponent();
 
-            // The frame opens on the reset page directly; the login page is not loaded here.
-            MainContent.Source = new Uri("Pages/ResetPage.xaml", UriKind.Relative);
+            // The frame opens on the login page, which navigates to the reset page once the
+            // password matches.
+            MainContent.Source = new Uri("Pages/LoginPage.xaml", UriKind.Relative);
 
             var ver = Assembly.GetExecutingAssembly().GetName().Version;
             LbVersion.Content = ver;
