@@ -22,6 +22,11 @@ namespace Quavirix.Pages
 
         public static Thread ConnectionThread = null;
 
+        /// <summary>
+        /// Text received since the last reset, so a reply split over several chunks is still matched.
+        /// </summary>
+        private string received = "";
+
         public ResetPage()
         {
             InitializeComponent();
@@ -53,19 +58,20 @@ namespace Quavirix.Pages
             // DataReceived is raised on a secondary thread, so the read and the label updates are
             // queued to the UI thread.
             Dispatcher.BeginInvoke(new Action(() => {
-                // Each event checks only the text buffered at that moment, so a marker is matched
-                // only within one chunk.
+                // Each chunk is added to the text received since the last reset, so a marker split
+                // over two chunks is still matched.
                 string msg = SerialPort.ReadExisting();
+                received += msg;
 
                 Console.WriteLine(msg);
-                if (msg.Contains("Device reset"))
+                if (received.Contains("Device reset"))
                 {
                     lbResetStatus.Foreground = new SolidColorBrush(Color.FromRgb(5, 95, 155));
                     lbResetStatus.Content = "리셋에 성공하였습니다.";
                 }
-                // Both checks run independently; if one chunk holds both strings, the failure text
+                // Both checks run independently; if the text holds both strings, the failure text
                 // wins because it is written last.
-                if (msg.Contains("Password not confirmed"))
+                if (received.Contains("Password not confirmed"))
                 {
                     lbResetStatus.Foreground = new SolidColorBrush(Color.FromRgb(229, 50, 44));
                     lbResetStatus.Content = "리셋에 실패하였습니다.";
@@ -84,21 +90,30 @@ namespace Quavirix.Pages
         private void btnReset_Click(object sender, RoutedEventArgs e)
         {
             lbResetStatus.Content = "";
+            received = "";
 
             // The password goes first, ended by a carriage return, and the reset command follows.
             // The two sleeps block the UI thread for about 2 × 200 = 400 ms, and replies appear
             // only after this handler returns.
-            SerialPort.Write(tbPassword.Password + "\r");
+            try
+            {
+                SerialPort.Write(tbPassword.Password + "\r");
 
-            // Gives the device time to handle the password before the command follows.
-            Thread.Sleep(200);
+                // Gives the device time to handle the password before the command follows.
+                Thread.Sleep(200);
 
-            SerialPort.Write("\r");
-            SerialPort.Write("reset\r");
+                SerialPort.Write("\r");
+                SerialPort.Write("reset\r");
 
-            Thread.Sleep(200);
+                Thread.Sleep(200);
 
-            SerialPort.Write("\r");
+                SerialPort.Write("\r");
+            }
+            catch (Exception ex)
+            {
+                // The port was closed or lost, e.g. the device was unplugged after connecting.
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void lbExit_MouseDown(object sender, MouseButtonEventArgs e)
@@ -127,7 +142,6 @@ namespace Quavirix.Pages
             // PortName changes on an open port.
             if (SerialPort.IsOpen == false)
             {
-                SerialPort.PortName = comPort.Text.ToString();
                 // 115200 baud, 8 data bits, no parity, one stop bit; these must match the device's
                 // serial settings.
                 SerialPort.BaudRate = 115200;
@@ -136,17 +150,21 @@ namespace Quavirix.Pages
                 SerialPort.StopBits = StopBits.One;
                 SerialPort.ReadTimeout = 500;
                 SerialPort.WriteTimeout = 500;
+                // Removed first so that connecting again does not add the handler twice.
+                SerialPort.DataReceived -= serialPort_DataReceived;
                 SerialPort.DataReceived += new SerialDataReceivedEventHandler(serialPort_DataReceived);
 
                 try
                 {
+                    // Set inside the try: an empty name, as when no port was found, throws here.
+                    SerialPort.PortName = comPort.Text.ToString();
                     SerialPort.Open();
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message + "\n프로그램을 종료 합니다.");
-                    // Window_Close ends the process, so a failed open never reaches the lines
-                    // below.
+                    // Window_Close ends the process, so a bad port name or a failed open never
+                    // reaches the lines below.
                     MainWindow.Window_Close();
                 }
 
