@@ -20,8 +20,7 @@ namespace Quavirix
             // password matches.
             MainContent.Source = new Uri("Pages/LoginPage.xaml", UriKind.Relative);
 
-            var ver = Assembly.GetExecutingAssembly().GetName().Version;
-            LbVersion.Content = ver;
+            LbVersion.Content = Assembly.GetExecutingAssembly().GetName().Version;
         }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)

@@ -157,7 +157,7 @@ namespace Quavirix.Pages
                 try
                 {
                     // Set inside the try: an empty name, as when no port was found, throws here.
-                    SerialPort.PortName = comPort.Text.ToString();
+                    SerialPort.PortName = comPort.Text;
                     SerialPort.Open();
                 }
                 catch (Exception ex)
